@@ -31,17 +31,17 @@ namespace PlayersList
         private string UTF(string name)
         {
             StringBuilder sb = new StringBuilder();
-            // Writes every UTF-16 code unit as a numeric character reference, so markup characters
-            // in a name cannot break the XML.
-            foreach (char c in name.ToCharArray()) sb.AppendFormat("&#{0};", (int)c);
+            // Writes every character as a numeric character reference, a surrogate pair as one, so
+            // markup characters in a name cannot break the XML.
+            for (int i = 0; i < name.Length; i += char.IsSurrogatePair(name, i) ? 2 : 1) sb.AppendFormat("&#{0};", char.ConvertToUtf32(name, i));
             return sb.ToString();
         }
 
         private object GetDuration()
         {
             StringBuilder sb = new StringBuilder();
-            // Whole days are not shown, so 25 hours prints as "1h".
-            if (duration.Hours > 0) sb.AppendFormat("{0}h ", duration.Hours);
+            // Hours are shown in full, so 25 hours prints as "25h".
+            if (duration.TotalHours >= 1) sb.AppendFormat("{0}h ", (int)duration.TotalHours);
             if (duration.TotalMinutes >= 1) sb.AppendFormat("{0:00}m ", duration.Minutes);
             sb.AppendFormat("{0:00}s", duration.Seconds);
             return sb.ToString();

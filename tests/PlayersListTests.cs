@@ -8,6 +8,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading;
+using System.Xml.Linq;
 using Xunit;
 
 // Each test runs the built PlayersList.exe under mono, as a user does, and plays the game server itself
@@ -56,14 +57,15 @@ public class PlayersListTests
         Assert.Equal(Header.Concat(new byte[] { 0x55, 0x12, 0x34, 0x56, 0x78 }), Receive());
         // The header counts four players but the datagram holds three: the list stops at its end.
         Send(new byte[] { 0x44, 4 }
-            .Concat(Entry(0, "<a&'b>", 7, 30)).Concat(Entry(1, "Zoë", -2, 150)).Concat(Entry(2, "Zed", 3, 3700)).ToArray());
+            .Concat(Entry(0, "<a&'b>", 7, 30)).Concat(Entry(1, "Zoë😀", -2, 150)).Concat(Entry(2, "Zed", 3, 90000)).ToArray());
 
         Assert.Equal("", Output(process));
         Assert.Equal("<?xml version=\"1.0\" encoding=\"utf-8\" ?>\n<players>\n" +
             "<player index='0' kills='7' duration='30s'>&#60;&#97;&#38;&#39;&#98;&#62;</player>\n" +
-            "<player index='1' kills='-2' duration='02m 30s'>&#90;&#111;&#235;</player>\n" +
-            "<player index='2' kills='3' duration='1h 01m 40s'>&#90;&#101;&#100;</player>\n" +
+            "<player index='1' kills='-2' duration='02m 30s'>&#90;&#111;&#235;&#128512;</player>\n" +
+            "<player index='2' kills='3' duration='25h 00m 00s'>&#90;&#101;&#100;</player>\n" +
             "</players>\n", File.ReadAllText(file));
+        Assert.Equal(new[] { "<a&'b>", "Zoë😀", "Zed" }, XDocument.Load(file).Root.Elements().Select(e => e.Value));
         File.Delete(file);
     }
 
