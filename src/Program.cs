@@ -72,7 +72,8 @@ namespace PlayersList
                         {
                             // Text after the nine-character "-timeout:" prefix is parsed in
                             // milliseconds.
-                            int.TryParse(arg.Substring(9), out timeout);
+                            // Text that is not a number keeps the default.
+                            if (int.TryParse(arg.Substring(9), out int value)) timeout = value;
                         }
                     }
                 }
@@ -93,7 +94,7 @@ namespace PlayersList
                 answer.Abort();
 
                 if (ChallengeResponse == null) return;
-                if ((ChallengeResponse[4] != 'A' || ChallengeResponse.Length < 9)) throw new Exception("Invalid Challenge response");
+                if ((ChallengeResponse.Length < 9 || ChallengeResponse[4] != 'A')) throw new Exception("Invalid Challenge response");
 
                 // Copies the four challenge bytes that follow the 'A' reply into bytes 5 to 8 of
                 // the request, replacing the zero placeholders sent before any challenge was
@@ -105,10 +106,11 @@ namespace PlayersList
 
 
                 client.Send(playersData, playersData.Length, address);
-                // Unlike the challenge read, this receive has no time limit, so a server that
-                // never answers keeps the tool waiting.
+                // The players reply gets the same time limit as the challenge read; a reply that
+                // never comes ends the tool with the timeout's message.
+                client.Client.ReceiveTimeout = timeout;
                 byte[] PlayerResponse = client.Receive(ref address);
-                if ((PlayerResponse[4] != 'D' || PlayerResponse.Length < 6)) throw new Exception("Invalid Players response");
+                if ((PlayerResponse.Length < 6 || PlayerResponse[4] != 'D')) throw new Exception("Invalid Players response");
 
                 byte playerCount = PlayerResponse[5];
 
@@ -122,9 +124,9 @@ namespace PlayersList
                 for (int i = 0; i < playerCount && position < PlayerResponse.Length; i++)
                 {
                     byte index = PlayerResponse[position];
-                    end = position;
+                    end = PlayerResponse.Length;
                     // Scans for the zero byte that ends the name. If none is found, end stays at
-                    // position and the name comes out empty.
+                    // the end of the datagram and the entry is cut short.
                     for (int j = position + 1; j < PlayerResponse.Length; j++)
                     {
                         if (PlayerResponse[j] == 0)
@@ -136,6 +138,8 @@ namespace PlayersList
 
                     string name = System.Text.Encoding.UTF8.GetString(PlayerResponse, position + 1, end - position - 1).Trim();
                     position = end + 1;
+                    // An entry cut short by the end of the datagram ends the list.
+                    if (position + 8 > PlayerResponse.Length) break;
                     // Each entry after the name holds a 4-byte kill count and a 4-byte float of
                     // seconds, read in the machine's byte order.
                     int kills = System.BitConverter.ToInt32(PlayerResponse, position);

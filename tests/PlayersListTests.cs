@@ -69,7 +69,7 @@ public class PlayersListTests
     }
 
     [Fact]
-    public void ChallengeAnsweredAfterTheTimeoutLeavesTheFileAsItWas()
+    public void NoAnswerInTimeLeavesTheFileAsItWas()
     {
         File.WriteAllText(file, "old");
         Process process = Start(file, Address, "-timeout:300");
@@ -79,6 +79,14 @@ public class PlayersListTests
         Send(0x41, 1, 2, 3, 4);
 
         Assert.Equal("", Output(process));
+        Assert.Equal("old", File.ReadAllText(file));
+
+        // A players reply that never comes is waited for as long, then the tool ends with a message.
+        process = Start(file, Address, "-timeout:300");
+        Receive();
+        Send(0x41, 1, 2, 3, 4);
+        Receive();
+        Assert.NotEqual("", Output(process));
         Assert.Equal("old", File.ReadAllText(file));
         File.Delete(file);
     }
