@@ -25,10 +25,10 @@ namespace PlayersList
 
         public string ToXml()
         {
-            return string.Format("<player index='{0}' kills='{2}' duration='{3}'>{1}</player>", index, UTF(name), kills, GetDuration());
+            return string.Format("<player index='{0}' kills='{2}' duration='{3}'>{1}</player>", index, ToCharacterReferences(name), kills, GetDuration());
         }
 
-        private string UTF(string name)
+        private string ToCharacterReferences(string name)
         {
             StringBuilder sb = new StringBuilder();
             // Writes every character as a numeric character reference, a surrogate pair as one, so
