@@ -94,7 +94,7 @@ namespace PlayersList
                 answer.Abort();
 
                 if (ChallengeResponse == null) return;
-                if ((ChallengeResponse.Length < 9 || ChallengeResponse[4] != 'A')) throw new Exception("Invalid Challenge response");
+                if (ChallengeResponse.Length < 9 || ChallengeResponse[4] != 'A') throw new Exception("Invalid Challenge response");
 
                 // Copies the four challenge bytes that follow the 'A' reply into bytes 5 to 8 of
                 // the request, replacing the zero placeholders sent before any challenge was
@@ -110,7 +110,7 @@ namespace PlayersList
                 // never comes ends the tool with the timeout's message.
                 client.Client.ReceiveTimeout = timeout;
                 byte[] PlayerResponse = client.Receive(ref address);
-                if ((PlayerResponse.Length < 6 || PlayerResponse[4] != 'D')) throw new Exception("Invalid Players response");
+                if (PlayerResponse.Length < 6 || PlayerResponse[4] != 'D') throw new Exception("Invalid Players response");
 
                 byte playerCount = PlayerResponse[5];
 
